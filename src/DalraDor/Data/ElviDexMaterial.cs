@@ -1,18 +1,13 @@
 using Grasshopper;
-using Grasshopper.GUI;
-using Grasshopper.GUI.Canvas;
 using Grasshopper.Kernel;
-using Grasshopper.Kernel.Attributes;
 using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Types;
 using System;
 using System.Collections.Generic;
-using System.Windows.Forms;
 using System.Drawing;
 
 using Newtonsoft.Json;
 using RH = Rhino.RhinoApp;
-using GH = Grasshopper.Instances;
 using RHC = Rhino.Commands;
 using Rhino.Display;
 

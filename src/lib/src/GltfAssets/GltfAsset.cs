@@ -669,7 +669,7 @@ namespace GltfAssets
           writer.WritePropertyName("name");
           writer.WriteValue(cameras[i].name);
 
-          if (cameras[i].type == GltfCameraType.GltfPerspectiveCamera)
+          if (cameras[i].type == GltfCameraTypes.GltfCameraTypePerspective)
           {
             writer.WritePropertyName("perspective");
             writer.WriteStartObject();
@@ -882,6 +882,287 @@ namespace GltfAssets
       return true;
     }
 
+    /// <summary>Writes the asset as glTF 2.0 JSON, with all binary data in one buffer as a base64 data URI</summary>
+    /// <remarks>Each buffer view starts on a 4-byte boundary; vertex colors take 4 bytes each (byteStride 4)</remarks>
+    public bool GetJSONv2(ref String jsonString)
+    {
+      if (BinaryBufferCount() < 1 || buffers[0].type != GltfBufferTypes.GltfBufferTypeBinary)
+        return false;
+
+      byte[] source = buffers[0].binaryContent;
+      bool[] colorViews = new bool[bufferViews.Count];
+      List<int> positionAccessors = new List<int>();
+      foreach (GltfMesh m in meshes)
+      {
+        foreach (GltfPrimitive p in m.primitives)
+        {
+          if (p.attributeAccessorIndexColor > -1)
+            colorViews[accessors[p.attributeAccessorIndexColor].bufferViewIndex] = true;
+          positionAccessors.Add(p.attributeAccessorIndexPosition);
+        }
+      }
+
+      // lay out the buffer views again
+      MemoryStream data = new MemoryStream();
+      int[] viewOffsets = new int[bufferViews.Count];
+      int[] viewLengths = new int[bufferViews.Count];
+      for (int i = 0; i < bufferViews.Count; i++)
+      {
+        while (data.Length % 4 != 0)
+          data.WriteByte(0);
+        viewOffsets[i] = (int)data.Length;
+        if (colorViews[i])
+        {
+          for (int j = 0; j + 3 <= bufferViews[i].byteLength; j += 3)
+          {
+            data.Write(source, bufferViews[i].byteOffset + j, 3);
+            data.WriteByte(0);
+          }
+        }
+        else
+          data.Write(source, bufferViews[i].byteOffset, bufferViews[i].byteLength);
+        viewLengths[i] = (int)data.Length - viewOffsets[i];
+      }
+
+      StringBuilder sb = new StringBuilder();
+
+      using (JsonWriter writer = new JsonTextWriter(new StringWriter(sb)))
+      {
+        writer.WriteStartObject();
+
+        // start of asset
+        writer.WritePropertyName("asset");
+        writer.WriteStartObject();
+        writer.WritePropertyName("generator");
+        writer.WriteValue("ElviDexGltfWriter");
+        writer.WritePropertyName("version");
+        writer.WriteValue("2.0");
+        writer.WriteEndObject();
+        // end of asset
+
+        // start of accessors
+        writer.WritePropertyName("accessors");
+        writer.WriteStartArray();
+        for (int i = 0; i < accessors.Count; i++)
+        {
+          writer.WriteStartObject();
+          writer.WritePropertyName("bufferView");
+          writer.WriteValue(accessors[i].bufferViewIndex);
+          writer.WritePropertyName("byteOffset");
+          writer.WriteValue(accessors[i].byteOffset);
+          writer.WritePropertyName("componentType");
+          if (accessors[i].componentType == GltfComponentTypes.GltfComponentTypeInt)
+            writer.WriteValue((int)GltfComponentTypes.GltfComponentTypeUnsignedInt);
+          else
+            writer.WriteValue((int)accessors[i].componentType);
+          if (accessors[i].componentType == GltfComponentTypes.GltfComponentTypeUnsignedByte)
+          {
+            writer.WritePropertyName("normalized");
+            writer.WriteValue(true);
+          }
+          writer.WritePropertyName("count");
+          writer.WriteValue(accessors[i].count);
+
+          if (positionAccessors.Contains(i))
+          {
+            writer.WritePropertyName("max");
+            writer.WriteStartArray();
+            for (int j = 0; j < 3; j++)
+              writer.WriteValue(accessors[i].max[j]);
+            writer.WriteEndArray();
+            writer.WritePropertyName("min");
+            writer.WriteStartArray();
+            for (int j = 0; j < 3; j++)
+              writer.WriteValue(accessors[i].min[j]);
+            writer.WriteEndArray();
+          }
+
+          writer.WritePropertyName("type");
+          if (accessors[i].type == GltfAccessorTypes.GltfAccessorTypeVec2)
+            writer.WriteValue("VEC2");
+          else if (accessors[i].type == GltfAccessorTypes.GltfAccessorTypeVec3)
+            writer.WriteValue("VEC3");
+          else if (accessors[i].type == GltfAccessorTypes.GltfAccessorTypeVec4)
+            writer.WriteValue("VEC4");
+          else
+            writer.WriteValue("SCALAR");
+          writer.WriteEndObject();
+        }
+        writer.WriteEndArray();
+        // end of accessors
+
+        // start of bufferViews
+        writer.WritePropertyName("bufferViews");
+        writer.WriteStartArray();
+        for (int i = 0; i < bufferViews.Count; i++)
+        {
+          writer.WriteStartObject();
+          writer.WritePropertyName("buffer");
+          writer.WriteValue(0);
+          writer.WritePropertyName("byteLength");
+          writer.WriteValue(viewLengths[i]);
+          writer.WritePropertyName("byteOffset");
+          writer.WriteValue(viewOffsets[i]);
+          if (colorViews[i])
+          {
+            writer.WritePropertyName("byteStride");
+            writer.WriteValue(4);
+          }
+          writer.WritePropertyName("target");
+          writer.WriteValue((int)bufferViews[i].target);
+          writer.WriteEndObject();
+        }
+        writer.WriteEndArray();
+        // end of bufferViews
+
+        // start of buffers
+        writer.WritePropertyName("buffers");
+        writer.WriteStartArray();
+        writer.WriteStartObject();
+        writer.WritePropertyName("byteLength");
+        writer.WriteValue(data.Length);
+        writer.WritePropertyName("uri");
+        writer.WriteValue("data:application/octet-stream;base64," + Convert.ToBase64String(data.ToArray()));
+        writer.WriteEndObject();
+        writer.WriteEndArray();
+        // end of buffers
+
+        // begin of materials
+        writer.WritePropertyName("materials");
+        writer.WriteStartArray();
+        foreach (GltfMaterial mat in materials)
+        {
+          float alpha = mat.diffuse[3] * mat.transparency;
+          writer.WriteStartObject();
+          writer.WritePropertyName("pbrMetallicRoughness");
+          writer.WriteStartObject();
+          writer.WritePropertyName("baseColorFactor");
+          writer.WriteStartArray();
+          for (int j = 0; j < 3; j++)
+            writer.WriteValue(mat.diffuse[j]);
+          writer.WriteValue(alpha);
+          writer.WriteEndArray();
+          writer.WritePropertyName("metallicFactor");
+          writer.WriteValue(0.0f);
+          writer.WriteEndObject();
+          if (alpha < 1.0f)
+          {
+            writer.WritePropertyName("alphaMode");
+            writer.WriteValue("BLEND");
+          }
+          writer.WritePropertyName("doubleSided");
+          writer.WriteValue(mat.doubleSided);
+          writer.WriteEndObject();
+        }
+        writer.WriteEndArray();
+        // end of materials
+
+        // start of meshes
+        writer.WritePropertyName("meshes");
+        writer.WriteStartArray();
+        foreach (GltfMesh m in meshes)
+        {
+          writer.WriteStartObject();
+          writer.WritePropertyName("name");
+          writer.WriteValue(m.name);
+          writer.WritePropertyName("primitives");
+          writer.WriteStartArray();
+          foreach (GltfPrimitive p in m.primitives)
+          {
+            writer.WriteStartObject();
+            writer.WritePropertyName("attributes");
+            writer.WriteStartObject();
+            writer.WritePropertyName("POSITION");
+            writer.WriteValue(p.attributeAccessorIndexPosition);
+            if (p.attributeAccessorIndexNormal > -1)
+            {
+              writer.WritePropertyName("NORMAL");
+              writer.WriteValue(p.attributeAccessorIndexNormal);
+            }
+            if (p.attributeAccessorIndexTexcoord > -1)
+            {
+              writer.WritePropertyName("TEXCOORD_0");
+              writer.WriteValue(p.attributeAccessorIndexTexcoord);
+            }
+            if (p.attributeAccessorIndexColor > -1)
+            {
+              writer.WritePropertyName("COLOR_0");
+              writer.WriteValue(p.attributeAccessorIndexColor);
+            }
+            writer.WriteEndObject();
+            if (p.accessorIndexIndices > -1)
+            {
+              writer.WritePropertyName("indices");
+              writer.WriteValue(p.accessorIndexIndices);
+            }
+            if (p.materialIndex > -1)
+            {
+              writer.WritePropertyName("material");
+              writer.WriteValue(p.materialIndex);
+            }
+            writer.WritePropertyName("mode");
+            writer.WriteValue(4); // triangles
+            writer.WriteEndObject();
+          }
+          writer.WriteEndArray();
+          writer.WriteEndObject();
+        }
+        writer.WriteEndArray();
+        // end of meshes
+
+        // start of nodes, one mesh each
+        writer.WritePropertyName("nodes");
+        writer.WriteStartArray();
+        foreach (GltfNode n in nodes)
+        {
+          writer.WriteStartObject();
+          writer.WritePropertyName("name");
+          writer.WriteValue(n.name);
+          if (n.meshIndices.Count > 0)
+          {
+            writer.WritePropertyName("mesh");
+            writer.WriteValue(n.meshIndices[0]);
+          }
+          if (n.matrix.Item1)
+          {
+            writer.WritePropertyName("matrix");
+            writer.WriteStartArray();
+            for (int j = 0; j < 16; j++)
+              writer.WriteValue(n.matrix.Item2[j]);
+            writer.WriteEndArray();
+          }
+          writer.WriteEndObject();
+        }
+        writer.WriteEndArray();
+        // end of nodes
+
+        // start of scenes
+        writer.WritePropertyName("scene");
+        writer.WriteValue(sceneIndex);
+        writer.WritePropertyName("scenes");
+        writer.WriteStartArray();
+        foreach (GltfScene s in scenes)
+        {
+          writer.WriteStartObject();
+          writer.WritePropertyName("name");
+          writer.WriteValue(s.name);
+          writer.WritePropertyName("nodes");
+          writer.WriteStartArray();
+          foreach (UInt16 index in s.NodeIndices)
+            writer.WriteValue(index);
+          writer.WriteEndArray();
+          writer.WriteEndObject();
+        }
+        writer.WriteEndArray();
+        // end of scenes
+
+        writer.WriteEndObject();
+        jsonString = sb.ToString();
+      }
+
+      return true;
+    }
+
     public bool ExportJSON(String path, List<String> binaryUris)
     {
       String filedir = Path.GetDirectoryName(path);
@@ -891,7 +1172,7 @@ namespace GltfAssets
       
       try
       {
-        Directory.GetAccessControl(filedir);
+        Directory.EnumerateFileSystemEntries(filedir).GetEnumerator().MoveNext();
       }
       catch (UnauthorizedAccessException)
       {
