@@ -64,5 +64,16 @@ namespace LordaRio.Tests
 			Assert.Equal(new float[] { 14, 2, 0, 1 }, bolts[1]["matrix"].Skip(12).Select(v => (float)v));
 			Assert.Equal(json["nodes"].Count(), json["scenes"][(int)json["scene"]]["nodes"].Count());
 		}
+	
+
+		[Fact]
+		public void WithoutMaterialsNoMaterialListIsWritten()
+		{
+			string output;
+			var json = JObject.Parse(System.Text.Encoding.UTF8.GetString(Host.Export(Host.SamplePath, "", "Plate", out output)));
+
+			Assert.Null(json["materials"]);
+			Assert.Null(json["meshes"][0]["primitives"][0]["material"]);
+		}
 	}
 }

@@ -1027,9 +1027,12 @@ namespace GltfAssets
         writer.WriteEndArray();
         // end of buffers
 
-        // begin of materials
-        writer.WritePropertyName("materials");
-        writer.WriteStartArray();
+        // begin of materials, none when empty
+        if (materials.Count > 0)
+        {
+          writer.WritePropertyName("materials");
+          writer.WriteStartArray();
+        }
         foreach (GltfMaterial mat in materials)
         {
           float alpha = mat.diffuse[3] * mat.transparency;
@@ -1054,7 +1057,8 @@ namespace GltfAssets
           writer.WriteValue(mat.doubleSided);
           writer.WriteEndObject();
         }
-        writer.WriteEndArray();
+        if (materials.Count > 0)
+          writer.WriteEndArray();
         // end of materials
 
         // start of meshes
