@@ -28,8 +28,7 @@ namespace Rhino.UI
 	public class LocalizeStringPair
 	{
 		public string English { get; private set; }
-		public string Local { get; private set; }
-		public LocalizeStringPair(string english, string local) { English = english; Local = local; }
+		public LocalizeStringPair(string english, string local) { English = english; }
 	}
 }
 

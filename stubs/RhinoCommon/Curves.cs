@@ -43,7 +43,6 @@ namespace Rhino.Geometry
 		public abstract Point3d PointAt(double t);
 		public Point3d PointAtStart { get { return PointAt(Domain.T0); } }
 		public Point3d PointAtEnd { get { return PointAt(Domain.T1); } }
-		public bool IsClosed { get { return PointAtStart.DistanceTo(PointAtEnd) < 1e-9; } }
 
 		protected internal override IEnumerable<Point3d> SpanPoints() { return Samples(64); }
 		internal IEnumerable<Point3d> Samples(int n) { for (int i = 0; i <= n; i++) yield return PointAt(Domain.ParameterAt((double)i / n)); }
@@ -110,7 +109,6 @@ namespace Rhino.Geometry
 	{
 		private readonly Polyline points;
 		public PolylineCurve(IEnumerable<Point3d> pts) { points = new Polyline(pts); }
-		public int PointCount { get { return points.Count; } }
 		public override Interval Domain { get { return new Interval(0, points.Count - 1); } }
 		public override Point3d PointAt(double t)
 		{
@@ -141,7 +139,6 @@ namespace Rhino.Geometry
 	public class NurbsCurve : Curve
 	{
 		public int Degree { get; private set; }
-		public int Order { get { return Degree + 1; } }
 		public NurbsCurvePointList Points { get; private set; } = new NurbsCurvePointList();
 		public NurbsCurveKnotList Knots { get; private set; }
 		public bool IsRational { get { return Points.Any(p => p.Weight != 1.0); } }
@@ -268,9 +265,6 @@ namespace Rhino.Geometry
 		private readonly List<Curve> segments = new List<Curve>();
 		public PolyCurve() { }
 		public PolyCurve(IEnumerable<Curve> curves) { segments.AddRange(curves); }
-		public void Append(Curve c) { segments.Add(c); }
-		public int SegmentCount { get { return segments.Count; } }
-		public Curve SegmentCurve(int index) { return segments[index]; }
 		public override Interval Domain { get { return new Interval(0, segments.Count); } }
 		public override Point3d PointAt(double t)
 		{
@@ -281,15 +275,15 @@ namespace Rhino.Geometry
 		public bool IsNested { get { return segments.Any(s => s is PolyCurve); } }
 		public bool RemoveNesting()
 		{
-			var flat = Explode(true);
+			var flat = Flatten().ToList();
 			segments.Clear();
 			segments.AddRange(flat);
 			return true;
 		}
 		public Curve[] Explode() { return segments.Select(s => s.DuplicateCurve()).ToArray(); }
-		private IEnumerable<Curve> Explode(bool flatten)
+		private IEnumerable<Curve> Flatten()
 		{
-			return segments.SelectMany(s => s is PolyCurve pc ? pc.Explode(true) : new[] { s });
+			return segments.SelectMany(s => s is PolyCurve pc ? pc.Flatten() : new[] { s });
 		}
 
 		/// <summary>Flattens the nesting and joins neighbouring linear segments that lie on one line;
@@ -297,7 +291,7 @@ namespace Rhino.Geometry
 		public Curve Simplify(CurveSimplifyOptions options, double distanceTolerance, double angleToleranceRadians)
 		{
 			var result = new List<Curve>();
-			foreach (var s in Explode(true))
+			foreach (var s in Flatten())
 			{
 				var last = result.LastOrDefault();
 				if (last != null && last.IsLinear() && s.IsLinear() && AreCollinear(new[] { last.PointAtStart, last.PointAtEnd, s.PointAtEnd }))

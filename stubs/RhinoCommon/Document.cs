@@ -70,7 +70,6 @@ namespace Rhino.DocObjects
 		public GeometryBase Geometry { get; internal set; }
 		public ObjectAttributes Attributes { get; set; } = new ObjectAttributes();
 		public RhinoDoc Document { get; set; }
-		public Guid Id { get; } = Guid.NewGuid();
 		public virtual ObjectType ObjectType
 		{
 			get
@@ -132,7 +131,6 @@ namespace Rhino.DocObjects
 		private readonly RhinoObject obj;
 		public ObjRef(RhinoObject rhinoObject) { obj = rhinoObject; }
 		public RhinoObject Object() { return obj; }
-		public Mesh Mesh() { return obj.Geometry as Mesh; }
 	}
 
 	public class ObjectEnumeratorSettings
@@ -151,7 +149,7 @@ namespace Rhino.DocObjects.Tables
 		private readonly List<RhinoObject> objects = new List<RhinoObject>();
 		internal ObjectTable(RhinoDoc document) { doc = document; }
 
-		public Guid Add(RhinoObject obj) { obj.Document = doc; objects.Add(obj); return obj.Id; }
+		public void Add(RhinoObject obj) { obj.Document = doc; objects.Add(obj); }
 
 		/// <summary>The objects of the filter's types; only selected ones with SelectedObjectsFilter
 		/// (every object here is a normal one)</summary>

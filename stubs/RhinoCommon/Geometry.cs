@@ -27,15 +27,12 @@ namespace Rhino.Geometry
 		public static Point3d Origin { get { return new Point3d(0, 0, 0); } }
 		public double DistanceTo(Point3d o) { return (this - o).Length; }
 		public static Point3d operator +(Point3d p, Vector3d v) { return new Point3d(p.X + v.X, p.Y + v.Y, p.Z + v.Z); }
-		public static Point3d operator +(Point3d p, Point3d q) { return new Point3d(p.X + q.X, p.Y + q.Y, p.Z + q.Z); }
 		public static Vector3d operator -(Point3d p, Point3d q) { return new Vector3d(p.X - q.X, p.Y - q.Y, p.Z - q.Z); }
-		public static Point3d operator *(Point3d p, double s) { return new Point3d(p.X * s, p.Y * s, p.Z * s); }
 		public static bool operator ==(Point3d a, Point3d b) { return a.Equals(b); }
 		public static bool operator !=(Point3d a, Point3d b) { return !a.Equals(b); }
 		public bool Equals(Point3d o) { return X == o.X && Y == o.Y && Z == o.Z; }
 		public override bool Equals(object o) { return o is Point3d p && Equals(p); }
 		public override int GetHashCode() { return HashCode.Combine(X, Y, Z); }
-		public override string ToString() { return string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0},{1},{2}", X, Y, Z); }
 	}
 
 	public struct Point3f
@@ -60,7 +57,6 @@ namespace Rhino.Geometry
 		public double Y { get; set; }
 		public double Z { get; set; }
 		public Vector3d(double x, double y, double z) { X = x; Y = y; Z = z; }
-		public Vector3d(Vector3f v) : this(v.X, v.Y, v.Z) { }
 		public static Vector3d XAxis { get { return new Vector3d(1, 0, 0); } }
 		public static Vector3d YAxis { get { return new Vector3d(0, 1, 0); } }
 		public static Vector3d ZAxis { get { return new Vector3d(0, 0, 1); } }
@@ -267,7 +263,6 @@ namespace Rhino.Geometry
 		/// <summary>Points that span the geometry, for its bounding box</summary>
 		protected internal abstract IEnumerable<Point3d> SpanPoints();
 		public BoundingBox GetBoundingBox(Transform xform) { return new BoundingBox(SpanPoints().Select(p => xform * p)); }
-		public BoundingBox GetBoundingBox(bool accurate) { return GetBoundingBox(Transform.Identity); }
 	}
 
 	public class Point : GeometryBase
@@ -291,7 +286,6 @@ namespace Rhino.Geometry
 		public void Add(Point3d p) { points.Add(p); }
 		public void AddRange(IEnumerable<Point3d> pts) { points.AddRange(pts); }
 		public Point3d[] GetPoints() { return points.ToArray(); }
-		public PointCloud Duplicate() { return new PointCloud(points); }
 		public IEnumerator<PointCloudItem> GetEnumerator() { return points.Select(p => new PointCloudItem { Location = p }).GetEnumerator(); }
 		System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() { return GetEnumerator(); }
 		protected internal override IEnumerable<Point3d> SpanPoints() { return points; }

@@ -71,7 +71,6 @@ namespace Rhino.Geometry.Collections
 	public class MeshVertexColorList : MeshItemList<Color>
 	{
 		public int Add(Color c) { Items.Add(c); return Count - 1; }
-		public int Add(int r, int g, int b) { return Add(Color.FromArgb(r, g, b)); }
 	}
 
 	public class MeshFaceList : MeshItemList<MeshFace>
@@ -114,7 +113,6 @@ namespace Rhino.Geometry
 		public MeshFace(int a, int b, int c) : this(a, b, c, c) { }
 		public MeshFace(int a, int b, int c, int d) { A = a; B = b; C = c; D = d; }
 		public bool IsQuad { get { return C != D; } }
-		public bool IsTriangle { get { return C == D; } }
 		internal int[] Indices { get { return IsQuad ? new[] { A, B, C, D } : new[] { A, B, C }; } }
 	}
 
