@@ -81,6 +81,12 @@ namespace LordaRio.Tests
 				patch.Points.SetControlPoint(i / 2, i % 2, new ControlPoint(corners[i], 1));
 			patch.KnotsU[1] = patch.KnotsV[1] = 1;
 			tgi.AddGeometry(new GH_Surface(Brep.CreateFromSurface(patch)), "P", null, Log);
+			var weights = new[] { 1, 1, 0.7071, 0.7071, 1, 1 };
+			var arch = NurbsSurface.Create(3, true, 3, 2, 3, 2);
+			for (int i = 0; i < 6; i++)
+				arch.Points.SetControlPoint(i / 2, i % 2, new ControlPoint(new Point3d(i / 2, i % 2, i / 2 == 1 ? 1 : 0), weights[i]));
+			arch.KnotsU[2] = arch.KnotsU[3] = arch.KnotsV[1] = 1;
+			tgi.AddGeometry(new GH_Surface(Brep.CreateFromSurface(arch)), "R", null, Log);
 			var brep = Brep.CreateFromSurface(patch);
 			brep.Faces.Add(patch);
 			tgi.AddGeometry(new GH_Brep(brep), "B", null, Log);
@@ -96,6 +102,9 @@ namespace LordaRio.Tests
 			Assert.Equal(new float[] { 1, 2, 3, 4 }, floats((string)sdgtf["spheres"]["attributes"]["SPHERES"]).Take(4));
 			Assert.Equal(new float[] { 0, 0, 3, 0, 0, 1, 0.5f }, floats((string)sdgtf["cylinders"]["attributes"]["CYLINDERS"]).Take(7));
 			Assert.Equal(2, (int)sdgtf["surfacepatches"]["surfacepatch_0"]["controlPointCountV"]);
+			// weights only for the rational patch, in the order of its control points
+			Assert.Null(sdgtf["surfacepatches"]["surfacepatch_0"]["attributes"]["WEIGHTS"]);
+			Assert.Equal(weights.Select(w => (float)w), floats((string)sdgtf["surfacepatches"]["surfacepatch_1"]["attributes"]["WEIGHTS"]).Take(6));
 			// two faces meshed on the coarse 8 x 8 grid, joined in one primitive
 			Assert.Equal(new[] { 2 * 81 }, PositionCounts(glb, "B"));
 		}

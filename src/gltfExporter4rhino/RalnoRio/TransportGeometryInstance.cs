@@ -319,7 +319,7 @@ namespace RalnoRio
                         index += 3;
                     }
 
-                if (!nurbsSurface.IsRational)
+                if (nurbsSurface.IsRational)
                 {
                     index = 0;
                     data.weights = new float[nurbsSurface.Points.CountU * nurbsSurface.Points.CountV];
