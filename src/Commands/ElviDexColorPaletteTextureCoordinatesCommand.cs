@@ -182,9 +182,9 @@ namespace LordaRio
 				pt_tex_coord.X = (0.5f + fB + (float)(fG % 16) * 256)/4096.0f;
 				pt_tex_coord.Y = (0.5f + fR + (15 - (float)Math.Floor(fG/16)) * 256)/4096.0f;
 			} else {
-				float fR = meshColor.R * 31f / 255f;
-				float fB = (255 - meshColor.G) * 63f / 255f;
-				float fG = meshColor.B * 31f / 255f;
+				float fR = (float)Math.Round(meshColor.R * 31f / 255f);
+				float fB = (float)Math.Round((255 - meshColor.G) * 63f / 255f);
+				float fG = (float)Math.Round(meshColor.B * 31f / 255f);
 				pt_tex_coord.X = (0.5f + fG + (3 - (float)(fR % 8)) * 32)/256.0f;
 				pt_tex_coord.Y = (0.5f + fB + (3 - (float)Math.Floor(fR/8)) * 64)/256.0f;
 			}

@@ -149,7 +149,7 @@ namespace RalnoRio
     {
         public void Install(IWindsorContainer container, IConfigurationStore store)
         {
-            container.Register(Component.For<IRhObjectToGeometryAssetConverter>().ImplementedBy<RhObjectToGeometryAssetConverter>());
+            container.Register(Component.For<IRhObjectToGeometryAssetConverter>().ImplementedBy<RhObjectToGeometryAssetConverter>().OnlyNewServices());
         }
     }
 }

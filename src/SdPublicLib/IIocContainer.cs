@@ -20,8 +20,10 @@ namespace ElviDex.Public.Container
 
         public bool SetContainer(IWindsorContainer container)
         {
+            if (sharedContainer != null && sharedContainer != container)
+                return true;
             sharedContainer = container;
-            return true;
+            return false;
         }
 
         public IWindsorContainer GetContainer()

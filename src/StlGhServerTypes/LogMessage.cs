@@ -267,7 +267,7 @@ namespace RalnoRio
             foreach (LogMessage l in nextLevelLogMessages)
             {
                 string subMessage = l.ToString(prefix + tabchar);
-                msg.Append(subMessage);
+                msg.Append(subMessage).Append(Environment.NewLine);
             }
         }
 
@@ -382,7 +382,7 @@ namespace RalnoRio
             if (this.nextLevelLogMessages.Count != lm.nextLevelLogMessages.Count) { return true; }
             if (this.level != lm.level) { return true; }
             if ((nChar < 0) && (this.message != lm.message)) { return true; }
-            if ((nChar > 0) && (this.message.Substring(0,nChar) != lm.message.Substring(0,nChar))) { return true; }
+            if ((nChar > 0) && (this.message.Substring(0,Math.Min(nChar,this.message.Length)) != lm.message.Substring(0,Math.Min(nChar,lm.message.Length)))) { return true; }
 
             using (IEnumerator<LogMessage> i = this.nextLevelLogMessages.GetEnumerator())
             {
@@ -392,7 +392,7 @@ namespace RalnoRio
                     {
                         LogMessage m = i.Current;
                         LogMessage n = j.Current;
-                        if (m.IsDifferentFrom(n) == true) { return true; }
+                        if (m.IsDifferentFrom(n, nChar) == true) { return true; }
                     }
                 }
             }

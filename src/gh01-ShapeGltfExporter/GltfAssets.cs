@@ -220,7 +220,7 @@ namespace GltfAssets
                 jsonWrite.WriteStartObject();
                 jsonWrite.WritePropertyName("KHR_materials_common");
                 jsonWrite.WriteStartObject();
-                jsonWrite.WritePropertyName("_version");
+                jsonWrite.WritePropertyName("version");
                 jsonWrite.WriteValue(version);
                 writeValues(jsonWrite);
                 jsonWrite.WritePropertyName("technique");
@@ -253,12 +253,12 @@ namespace GltfAssets
             jsonWrite.WriteStartObject();
 
             jsonWrite.WritePropertyName("transparent");
-            jsonWrite.WriteValue(transparent ? "true" : "false");
+            jsonWrite.WriteValue(transparent);
 
             if (doubleSided)
             {
                 jsonWrite.WritePropertyName("doubleSided");
-                jsonWrite.WriteValue(doubleSided ? "true" : "false");
+                jsonWrite.WriteValue(doubleSided);
             }
 
             if (_useAmbient)
@@ -307,7 +307,7 @@ namespace GltfAssets
 
             if (flatshading)
             { 
-                jsonWrite.WritePropertyName("_flatshading"); 
+                jsonWrite.WritePropertyName("flatshading"); 
                 jsonWrite.WriteValue(flatshading); 
             }
 

@@ -59,6 +59,7 @@ namespace LordaRio.Tests
 				nurbs });
 			var tgi = new TransportGeometryInstance();
 			tgi.AddGeometry(new GH_Curve(poly), "Route", null, Log);
+			Assert.False(tgi.IsEmpty());
 
 			var sdgtf = ToGlb(tgi).Sdgtf;
 			var polylines = ((JObject)sdgtf["polylines"]).Properties().Select(p => int.Parse((string)sdgtf["accessors"][(string)p.Value["attributes"]["VERTICES"]]["count"])).ToArray();
@@ -119,12 +120,14 @@ namespace LordaRio.Tests
 			b.AddGeometry(new GH_Mesh(Meshes.Triangle(5)), "A", material, Log);
 			b.AddPoint(new Point3d(1, 2, 3), "P");
 			b.SetTransformationsForName("A", new HashSet<Transform> { Transform.Translation(1, 0, 0), Transform.Translation(2, 0, 0) });
+			a.SetTransformationsForName("A", new HashSet<Transform> { Transform.Translation(1, 0, 0), Transform.Translation(3, 0, 0) });
 			a.Merge(b);
 
+			ToGlb(a);
 			var glb = ToGlb(a);
 			Assert.Equal(new[] { 6 }, PositionCounts(glb, "A"));
 			Assert.Single((JObject)glb.Json["materials"]);
-			Assert.Equal(2, ((JObject)glb.Json["nodes"]).Count);
+			Assert.Equal(3, ((JObject)glb.Json["nodes"]).Count);
 			Assert.Equal("1", (string)glb.Sdgtf["accessors"][(string)glb.Sdgtf["points"]["point_0"]["attributes"]["POINTS"]]["count"]);
 			Assert.Equal(6, a.BoundingBox.Max.X);
 		}
@@ -148,7 +151,7 @@ namespace LordaRio.Tests
 	public class AssetTests
 	{
 		[Fact]
-		public void SdgtfBufferHasItsHeaderPaddedJsonAndAccessorOffsets()
+		public async System.Threading.Tasks.Task SdgtfBufferHasItsHeaderPaddedJsonAndAccessorOffsets()
 		{
 			var asset = new SdgtfAsset();
 			asset.polylines.Add(new SdgtfPolyline { vertices = new float[] { 1, 2, 3, 4, 5, 6, 7, 8, 9 } });
@@ -168,6 +171,14 @@ namespace LordaRio.Tests
 			var path = Path.Combine(Host.NewFolder(), "asset.sdgtf");
 			Assert.True(asset.ExportBinarySdcf(path));
 			Assert.Equal(bytes, File.ReadAllBytes(path));
+
+			// more accessors than a 16-bit counter holds
+			var many = new SdgtfAsset();
+			for (int i = 0; i <= ushort.MaxValue; i++)
+				many.points.Add(new SdgtfPointArray { points = new float[] { i, 0, 0 } });
+			var writing = System.Threading.Tasks.Task.Run(() => many.ToBuffer());
+			Assert.Same(writing, await System.Threading.Tasks.Task.WhenAny(writing, System.Threading.Tasks.Task.Delay(TimeSpan.FromSeconds(30))));
+			Assert.Contains("\"accessor_65535\"", Encoding.ASCII.GetString(await writing));
 		}
 
 		private static GltfAssets.GltfAsset Asset()
@@ -193,6 +204,36 @@ namespace LordaRio.Tests
 			var path = Path.Combine(Host.NewFolder(), "t.glb");
 			Assert.True(asset.ExportBinaryGltf(path));
 			Assert.Equal(bytes, File.ReadAllBytes(path));
+		}
+
+		[Fact]
+		public void TextBuffersAreOneBase64StringAndPrimitivesWithoutFacesHaveNoIndices()
+		{
+			var quad = new Mesh();
+			foreach (var i in new[] { 0, 1, 3, 2 })
+			{
+				quad.Vertices.Add(i / 2, i % 2, 0);
+				quad.TextureCoordinates.Add(i / 2, i % 2);
+			}
+			quad.Faces.AddFace(0, 1, 2, 3);
+			var first = quad.ToGltf(false);
+			var second = quad.ToGltf(false);
+			var meshData = new List<Tuple<List<GltfAssets.GltfMeshPrimitiveData>, string, HashSet<Transform>>> {
+				Tuple.Create(new List<GltfAssets.GltfMeshPrimitiveData> { first, second }, "Q", (HashSet<Transform>)null) };
+			var json = "";
+			Assert.True(new GltfAssets.GltfAsset(meshData, new List<DalraDor.ElviDexMaterial>(), true).GetJSON(ref json, new List<string>(), false));
+			var uri = (string)JObject.Parse(json)["buffers"]["buffer_0"]["uri"];
+			Assert.Equal(first.data.Concat(second.data), Convert.FromBase64String(uri.Substring(uri.IndexOf(',') + 1)));
+
+			var points = new Mesh();
+			points.Vertices.Add(0, 0, 0);
+			points.Vertices.Add(1, 0, 0);
+			points.Normals.Add(Vector3d.ZAxis);
+			points.Normals.Add(Vector3d.ZAxis);
+			var tgi = new TransportGeometryInstance();
+			tgi.AddGeometry(new GH_Mesh(points), "Points", null, LogMessage.Info("", "test"));
+			var glb = new Glb(tgi.ToBuffer(LogMessage.Info("", "test")));
+			Assert.Null(glb.Primitive("Points")["indices"]);
 		}
 
 		[Fact]

@@ -34,6 +34,9 @@ namespace LordaRio.Tests
 			Assert.Contains("Result: Success", output);
 			Assert.Equal(new[] { "Bolt", "Fold", "Plate", "Pyramid", "Tile" }, MeshNames(glb));
 			Assert.Equal(new float[] { 0, 0, 0, 4, 0, 0, 4, 2, 0, 0, 2, 0 }, glb.Floats((string)glb.Primitive("Plate")["attributes"]["POSITION"]));
+			var position = glb.Json["accessors"][(string)glb.Primitive("Plate")["attributes"]["POSITION"]];
+			foreach (var key in new[] { "byteOffset", "byteStride", "count" })
+				Assert.Equal(JTokenType.Integer, position[key].Type);
 			var bolts = ((JObject)glb.Json["nodes"]).Properties().Select(p => p.Value).Where(n => (string)n["name"] == "Bolt").ToList();
 			Assert.Equal(2, bolts.Count);
 			Assert.Equal(new float[] { 12, 0, 0, 1 }, bolts[0]["matrix"].Skip(12).Select(v => (float)v));
@@ -81,6 +84,7 @@ namespace LordaRio.Tests
 			Assert.Equal(new float[] { 1, 0, 0, 1 }, values(display, "Pyramid")["diffuse"].Select(v => (float)v));
 			Assert.Equal(new float[] { 0, 128 / 255f, 1, 1 }, values(display, "Tile")["diffuse"].Select(v => (float)v));
 			Assert.Null(values(display, "Tile")["specular"]);
+			Assert.Equal("1.0", (string)values(display, "Tile").Parent.Parent["version"]);
 
 			var material = ExportSample("Materials MaterialSource", out output);
 			var tile = values(material, "Tile");
@@ -148,11 +152,17 @@ namespace LordaRio.Tests
 			var file = Path.Combine(dir, "model.glb");
 			File.WriteAllText(file, "kept");
 
-			var output = Host.Run(Host.SamplePath, "sdGltfExporter", "", "All", file + ".3dm", "SaveAs", file);
+			// glTF 2.0 writes the name with .gltf: that file is refused too
+			var gltf = Path.Combine(dir, "other.gltf");
+			File.WriteAllText(gltf, "kept");
 
-			Assert.Equal(new[] { "Failure", "Failure" }, Host.Results(output));
+			var output = Host.Run(Host.SamplePath, "sdGltfExporter", "", "All", file + ".3dm", "SaveAs", file,
+				"sdGltfExporter", "", "All", Path.Combine(dir, "other.glb"));
+
+			Assert.Equal(new[] { "Failure", "Failure", "Failure" }, Host.Results(output));
 			Assert.Contains("File exists, refusing to proceed.", output);
 			Assert.Equal("kept", File.ReadAllText(file));
+			Assert.Equal("kept", File.ReadAllText(gltf));
 		}
 
 		[Fact]

@@ -139,6 +139,13 @@ namespace LordaRio.Tests
 			var c = LogMessage.Info("Same start A", "x");
 			LogMessage.Error("w", "x", c);
 			Assert.True(a.IsDifferentFrom(c));
+			// messages shorter than the count are compared whole, and children by the same count
+			var d = LogMessage.Info("Same", "x");
+			LogMessage.Warning("w", "x", d);
+			Assert.True(a.IsDifferentFrom(d, 20));
+			var e = LogMessage.Info("Same start A", "x");
+			LogMessage.Warning("v", "x", e);
+			Assert.True(a.IsDifferentFrom(e, -1));
 		}
 
 		[Fact]

@@ -21,6 +21,8 @@ namespace LordaRio.Tests
 				  ""vertices"": [[0,0,0], [1,0,0], [1,1,0]], ""faces"": [[0,1,2]] },
 				{ ""type"": ""mesh"", ""name"": ""VertexColored"", ""vertices"": [[0,0,0], [1,0,0], [1,1,0]], ""faces"": [[0,1,2]],
 				  ""colors"": [[0,255,0], [0,0,255], [0,255,255]] },
+				{ ""type"": ""mesh"", ""name"": ""Olive"", ""colorSource"": ""object"", ""color"": [90, 100, 50],
+				  ""vertices"": [[0,0,0], [1,0,0], [1,1,0]], ""faces"": [[0,1,2]] },
 				{ ""type"": ""line"", ""name"": ""NotAMesh"", ""from"": [0,0,0], ""to"": [1,0,0] } ] }";
 
 		private static float[][] Coordinates(string name, float scale)
@@ -48,6 +50,8 @@ namespace LordaRio.Tests
 			AssertAll(Coordinates("LayerColored", 256), new[] { 127.5f, 255.5f });
 			AssertAll(Coordinates("MaterialColored", 256), new[] { 96.5f, 192.5f });
 			AssertAll(Coordinates("VertexColored", 256), new[] { 96.5f, 192.5f }, new[] { 127.5f, 255.5f }, new[] { 127.5f, 192.5f });
+			// channels quantized to 5, 6 and 5 bits: the centre of a texel
+			AssertAll(Coordinates("Olive", 256), new[] { 6.5f, 166.5f });
 		}
 
 		[Fact]

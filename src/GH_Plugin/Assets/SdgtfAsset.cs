@@ -85,7 +85,7 @@ namespace ElraVo
                 {
                     writer.WritePropertyName("polylines");
                     writer.WriteStartObject();
-                    for (ushort i = 0; i < polylines.Count; i++)
+                    for (int i = 0; i < polylines.Count; i++)
                     {
                         writer.WritePropertyName("polyline_" + i);
                         writer.WriteStartObject();
@@ -133,7 +133,7 @@ namespace ElraVo
                 {
                     writer.WritePropertyName("beziercurves");
                     writer.WriteStartObject();
-                    for (ushort i = 0; i < beziercurves.Count; i++)
+                    for (int i = 0; i < beziercurves.Count; i++)
                     {
                         writer.WritePropertyName("beziercurve_" + i);
                         writer.WriteStartObject();
@@ -224,7 +224,7 @@ namespace ElraVo
                 {
                     writer.WritePropertyName("points");
                     writer.WriteStartObject();
-                    for (ushort i = 0; i < points.Count; i++)
+                    for (int i = 0; i < points.Count; i++)
                     {
                         writer.WritePropertyName("point_" + i);
                         writer.WriteStartObject();
@@ -459,7 +459,7 @@ namespace ElraVo
                 {
                     writer.WritePropertyName("surfacepatches");
                     writer.WriteStartObject();
-                    for (ushort i = 0; i < surfacepatches.Count; i++)
+                    for (int i = 0; i < surfacepatches.Count; i++)
                     {
                         writer.WritePropertyName("surfacepatch_" + i);
                         writer.WriteStartObject();
@@ -576,7 +576,7 @@ namespace ElraVo
                 // Write accessors
                 writer.WritePropertyName("accessors");
                 writer.WriteStartObject();
-                for (ushort i = 0; i < accessors.Count; i++)
+                for (int i = 0; i < accessors.Count; i++)
                 {
                     writer.WritePropertyName("accessor_" + i);
                     writer.WriteStartObject();
@@ -637,7 +637,7 @@ namespace ElraVo
 
                 writer.WritePropertyName("transformations");
                 writer.WriteStartArray();
-                for (ushort i = 0; i < transformations.Count; i++)
+                for (int i = 0; i < transformations.Count; i++)
                 {
                     writer.WriteStartArray();
                     foreach (float value in transformations[i].matrix)

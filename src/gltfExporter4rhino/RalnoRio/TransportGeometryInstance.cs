@@ -11,7 +11,7 @@ namespace RalnoRio
     {
         public bool IsEmpty()
         {
-            return mMaterials.Count == 0;
+            return !HasBufferGeometry() && mTags3dPerName.Count == 0 && mTags2dPerName.Count == 0 && mExternalGeometryURLsPerName.Count == 0;
         }
 
         public void SetTransformationsForName(string name, HashSet<Rhino.Geometry.Transform> transformations)
@@ -162,7 +162,10 @@ namespace RalnoRio
 
             foreach (var trans in t.mTransformationsPerName)
             {
-                mTransformationsPerName.Add(trans.Key, trans.Value);
+                if (mTransformationsPerName.ContainsKey(trans.Key))
+                    mTransformationsPerName[trans.Key] = new HashSet<Rhino.Geometry.Transform>(mTransformationsPerName[trans.Key].Union(trans.Value));
+                else
+                    mTransformationsPerName.Add(trans.Key, trans.Value);
             }
 
             if (mBoundingBox.Min == Point3d.Unset || mBoundingBox.Max == Point3d.Unset)
@@ -226,7 +229,7 @@ namespace RalnoRio
                             }
                         }
                         if (!success)
-                            reducedMeshes.Add(mesh);
+                            reducedMeshes.Add(mesh.DuplicateMesh());
                     }
 
                     foreach (var reduced in reducedMeshes)

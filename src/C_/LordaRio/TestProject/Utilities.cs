@@ -124,6 +124,9 @@ namespace DalraDor
                             m.Faces.AddFace(v[0], v[1], v[2]);
                         else if (count == 4)
                             m.Faces.AddFace(v[0], v[1], v[2], v[3]);
+                        else
+                            for (var i = 1; i + 1 < count; i++)
+                                m.Faces.AddFace(v[0], v[i], v[i + 1]);
 
                         break;
                     case "vt":
@@ -196,12 +199,12 @@ namespace DalraDor
                     int nexttag = -1;
                     if(indx!=-1)
                     {
-                        nexttag = data.IndexOf("\"", indx);
+                        nexttag = data.IndexOf("\"", Math.Min(indx + 9, data.Length));
                         if (nexttag != -1)
                         {
                             int start = indx + 8;
                             cs = data.Substring(start, nexttag - start + 1);
-                            cs = cs.TrimEnd(new char [] {'>', '\"'});
+                            cs = cs.Trim(new char [] {'>', '\"'});
                         }
 
                     }

@@ -84,18 +84,18 @@ namespace GltfAssets
       }
       else
       {
-        StringBuilder base64EncodedData = new StringBuilder();
+        MemoryStream base64EncodedData = new MemoryStream();
 
         for(ushort i=0; i<meshData.Count; i++)
         {
           for(ushort j=0; j<meshData[i].Item1.Count; j++)
           {
-            base64EncodedData.Append(Convert.ToBase64String(meshData[i].Item1[j].data));
+            base64EncodedData.Write(meshData[i].Item1[j].data, 0, meshData[i].Item1[j].data.Length);
           }
         }
 
         GltfBuffer buffer = new GltfBuffer((uint)totalBufferLength, GltfBufferTypes.GltfBufferTypeText);
-        buffer.base64Content = base64EncodedData.ToString();
+        buffer.base64Content = Convert.ToBase64String(base64EncodedData.ToArray());
 
         buffers.Add(buffer);
       }
@@ -378,20 +378,20 @@ namespace GltfAssets
         // start of accessors
         writer.WritePropertyName("accessors");
         writer.WriteStartObject();
-        for (UInt16 i = 0; i < accessors.Count; i++)
+        for (int i = 0; i < accessors.Count; i++)
         {
           writer.WritePropertyName("accessor_" + i.ToString());
           writer.WriteStartObject();
           writer.WritePropertyName("bufferView");
           writer.WriteValue("bufferView_" + accessors[i].bufferViewIndex);
           writer.WritePropertyName("byteOffset");
-          writer.WriteValue(accessors[i].byteOffset.ToString());
+          writer.WriteValue(accessors[i].byteOffset);
           writer.WritePropertyName("byteStride");
-          writer.WriteValue(accessors[i].byteStride.ToString());
+          writer.WriteValue(accessors[i].byteStride);
           writer.WritePropertyName("componentType");
           writer.WriteValue((int)(accessors[i].componentType));
           writer.WritePropertyName("count");
-          writer.WriteValue(accessors[i].count.ToString());
+          writer.WriteValue(accessors[i].count);
 
           if (accessors[i].componentType == GltfComponentTypes.GltfComponentTypeFloat)
           {
@@ -484,7 +484,7 @@ namespace GltfAssets
         // start of bufferViews
         writer.WritePropertyName("bufferViews");
         writer.WriteStartObject();
-        for (UInt16 i = 0; i < bufferViews.Count; i++)
+        for (int i = 0; i < bufferViews.Count; i++)
         {
           writer.WritePropertyName("bufferView_" + i.ToString());
           writer.WriteStartObject();
@@ -756,8 +756,11 @@ namespace GltfAssets
 
             writer.WriteEndObject();
 
-            writer.WritePropertyName("indices");
-            writer.WriteValue("accessor_" + p.accessorIndexIndices);
+            if (p.accessorIndexIndices > -1)
+            {
+              writer.WritePropertyName("indices");
+              writer.WriteValue("accessor_" + p.accessorIndexIndices);
+            }
 
             if (p.materialIndex > -1)
             {
@@ -1176,7 +1179,8 @@ namespace GltfAssets
       
       try
       {
-        Directory.EnumerateFileSystemEntries(filedir).GetEnumerator().MoveNext();
+        using (var entries = Directory.EnumerateFileSystemEntries(filedir).GetEnumerator())
+          entries.MoveNext();
       }
       catch (UnauthorizedAccessException)
       {
@@ -1225,7 +1229,7 @@ namespace GltfAssets
       if (!GetJSON(ref jsonString, empty, true))
         return false;
 
-      int jsonByteLength = Encoding.ASCII.GetByteCount(jsonString);
+      int jsonByteLength = Encoding.UTF8.GetByteCount(jsonString);
 
       // padding to next multiple of 4
       int numJsonPaddingBytes = 0;
@@ -1244,7 +1248,7 @@ namespace GltfAssets
       Array.Copy(BitConverter.GetBytes((UInt32)(totalJsonByteLength)), 0, binaryGltf, 12, 4);
       Array.Copy(BitConverter.GetBytes((UInt32)0), 0, binaryGltf, 16, 4);
 
-      Array.Copy(Encoding.ASCII.GetBytes(jsonString), 0, binaryGltf, 20, jsonByteLength);
+      Array.Copy(Encoding.UTF8.GetBytes(jsonString), 0, binaryGltf, 20, jsonByteLength);
 
       if (numJsonPaddingBytes > 0)
       {
