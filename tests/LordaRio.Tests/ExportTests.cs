@@ -157,9 +157,9 @@ namespace LordaRio.Tests
 			File.WriteAllText(gltf, "kept");
 
 			var output = Host.Run(Host.SamplePath, "sdGltfExporter", "", "All", file + ".3dm", "SaveAs", file,
-				"sdGltfExporter", "", "All", Path.Combine(dir, "other.glb"));
+				"sdGltfExporter", "", "All", Path.Combine(dir, "other.glb"), "SaveAs", Path.Combine(dir, "other.glb"), "");
 
-			Assert.Equal(new[] { "Failure", "Failure", "Failure" }, Host.Results(output));
+			Assert.Equal(new[] { "Failure", "Failure", "Failure", "Failure" }, Host.Results(output));
 			Assert.Contains("File exists, refusing to proceed.", output);
 			Assert.Equal("kept", File.ReadAllText(file));
 			Assert.Equal("kept", File.ReadAllText(gltf));
