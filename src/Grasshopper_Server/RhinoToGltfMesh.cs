@@ -175,7 +175,7 @@ namespace RalnoRio
         md.texcoordByteOffset = md.normalByteOffset;
       md.colorByteOffset = md.texcoordByteOffset + mesh.TextureCoordinatesToGltfBuffer(md.data, md.texcoordByteOffset);
       md.indicesByteOffset = md.colorByteOffset + mesh.VertexColorsToGltfBuffer(md.data, md.colorByteOffset);
-      mesh.FacesToGltfBuffer(ref md);
+      Array.Resize(ref md.data, md.indicesByteOffset + mesh.FacesToGltfBuffer(ref md)); // no room left for normals that were not written
 
       // Compute bounds
       if(md.normalByteOffset != md.positionByteOffset && mesh.Vertices.Count > 0)

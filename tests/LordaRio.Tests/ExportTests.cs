@@ -103,6 +103,7 @@ namespace LordaRio.Tests
 			var none = ExportSample("Materials", out output);
 			Assert.Equal(new[] { "POSITION" }, Attributes(none, "Plate"));
 			Assert.Equal(new[] { "POSITION" }, Attributes(none, "Pyramid"));
+			Assert.Equal(6, (int)none.Json["accessors"][(string)none.Primitive("Plate")["indices"]]["count"]);
 
 			var all = ExportSample("Normals TextureCoord VertexColors", out output);
 			Assert.Equal(new[] { "POSITION", "NORMAL", "TEXCOORD_0" }, Attributes(all, "Plate"));
