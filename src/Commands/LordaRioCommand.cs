@@ -99,7 +99,7 @@ namespace LordaRio
             return Result.Cancel;
         if (filepath.EndsWith(".3dm"))
             filepath = filepath.Substring(0, filepath.Length - 4);
-        if (File.Exists(filepath) || (opts.UseGltfv2 && File.Exists(Path.ChangeExtension(filepath, ".gltf"))))
+        if (File.Exists(filepath))
         {
             RhinoApp.WriteLine("File exists, refusing to proceed.");
             return Result.Failure;

@@ -66,11 +66,6 @@ namespace LordaRio
         protected override WriteFileResult WriteFile(string filename, int index, RhinoDoc doc, FileWriteOptions options)
 		{
 					ExportOptions.AskUser();
-					if (ExportOptions.UseGltfv2 && System.IO.File.Exists(System.IO.Path.ChangeExtension(filename, ".gltf")))
-					{
-									RhinoApp.WriteLine("File exists, refusing to proceed.");
-									return WriteFileResult.Failure;
-					}
 
 					var opts = new ObjectEnumeratorSettings();
 					opts.NormalObjects = true;

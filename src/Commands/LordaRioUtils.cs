@@ -15,6 +15,10 @@ namespace LordaRio
 									var _ext = System.IO.Path.GetExtension(filepath).ToLowerInvariant();
 									if (_ext != ".gltf") {
 													var _newpath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(filepath), System.IO.Path.GetFileNameWithoutExtension(filepath) + ".gltf");
+													if (System.IO.File.Exists(_newpath)) {
+																	RhinoApp.WriteLine("File exists, refusing to proceed.");
+																	return Rhino.Commands.Result.Failure;
+													}
 													RhinoApp.WriteLine(string.Format("##### glTF {0} binary export: using filename {1} instead of {2}", opts.UseGltfv2?"2.0":"1.0", _newpath, filepath));
 													filepath = _newpath;
 									}
