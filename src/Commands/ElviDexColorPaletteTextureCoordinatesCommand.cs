@@ -95,11 +95,11 @@ namespace LordaRio
 				mbUse24bitPalette = bUse24bitPalette.CurrentValue;
 				mbColorSourceIsMaterial = bColorSource.CurrentValue;
 				if (mbUse24bitPalette) {
-					RhinoApp.WriteLine(string.Format("Setting texture coordinates for color palette with 24 bits."));
-					RhinoApp.WriteLine(string.Format("Use the following texture image: rgb_24bits_palette.png"));
+					RhinoApp.WriteLine("Setting texture coordinates for color palette with 24 bits.");
+					RhinoApp.WriteLine("Use the following texture image: rgb_24bits_palette.png");
 				} else {
-					RhinoApp.WriteLine(string.Format("Setting texture coordinates for color palette with 16 bits."));
-					RhinoApp.WriteLine(string.Format("Use the following texture image: rgb_16bits_palette.png"));
+					RhinoApp.WriteLine("Setting texture coordinates for color palette with 16 bits.");
+					RhinoApp.WriteLine("Use the following texture image: rgb_16bits_palette.png");
 				}
 
 
@@ -172,21 +172,21 @@ namespace LordaRio
 				return Result.Success;
 		}
 
-		private Point2f ColorPaletteTextureCoordinatesFromColor(System.Drawing.Color meshColor, bool mbUse24bitPalette)
+		private Point2f ColorPaletteTextureCoordinatesFromColor(System.Drawing.Color meshColor, bool bUse24bitPalette)
 		{
 			Point2f pt_tex_coord = new Point2f(0.0f, 0.0f);
-			if (mbUse24bitPalette) {
-				float fR = (float)(255 - meshColor.R);
-				float fB = (float)(meshColor.G);
-				float fG = (float)(meshColor.B);
-				pt_tex_coord.X = (0.5f + fB + (float)(fG % 16) * 256)/4096.0f;
-				pt_tex_coord.Y = (0.5f + fR + (15 - (float)Math.Floor(fG/16)) * 256)/4096.0f;
+			if (bUse24bitPalette) {
+				float fR = 255 - meshColor.R;
+				float fG = meshColor.G;
+				float fB = meshColor.B;
+				pt_tex_coord.X = (0.5f + fG + (fB % 16) * 256)/4096.0f;
+				pt_tex_coord.Y = (0.5f + fR + (15 - (float)Math.Floor(fB/16)) * 256)/4096.0f;
 			} else {
 				float fR = (float)Math.Round(meshColor.R * 31f / 255f);
-				float fB = (float)Math.Round((255 - meshColor.G) * 63f / 255f);
-				float fG = (float)Math.Round(meshColor.B * 31f / 255f);
-				pt_tex_coord.X = (0.5f + fG + (3 - (float)(fR % 8)) * 32)/256.0f;
-				pt_tex_coord.Y = (0.5f + fB + (3 - (float)Math.Floor(fR/8)) * 64)/256.0f;
+				float fG = (float)Math.Round((255 - meshColor.G) * 63f / 255f);
+				float fB = (float)Math.Round(meshColor.B * 31f / 255f);
+				pt_tex_coord.X = (0.5f + fB + (3 - fR % 8) * 32)/256.0f;
+				pt_tex_coord.Y = (0.5f + fG + (3 - (float)Math.Floor(fR/8)) * 64)/256.0f;
 			}
 
 			return pt_tex_coord;

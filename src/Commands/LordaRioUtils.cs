@@ -29,9 +29,9 @@ namespace LordaRio
 					RhinoApp.WriteLine(string.Format("Object count: {0}", rhinoObjects.Count));
 					RhinoApp.WriteLine(string.Format("Export material: {0}", opts.ExportMaterial));
 					if (opts.MaterialSourceIsMaterial) {
-									RhinoApp.WriteLine(string.Format("Material source: Object material"));
+									RhinoApp.WriteLine("Material source: Object material");
 					} else {
-									RhinoApp.WriteLine(string.Format("Material source: Object display color"));
+									RhinoApp.WriteLine("Material source: Object display color");
 					}
 					RhinoApp.WriteLine(string.Format("GZip exported file: {0}", opts.ZipResultingFile));
 					RhinoApp.WriteLine(string.Format("Export normals: {0}", opts.ExportNormals));
