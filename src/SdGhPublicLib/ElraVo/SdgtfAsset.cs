@@ -409,14 +409,14 @@ namespace ElraVo
                     writer.WritePropertyName("ARCS");
                     writer.WriteValue("accessor_" + accessors.Count);
 
-                    SdgtfAccessor circlesAccessor = new SdgtfAccessor();
-                    circlesAccessor.byteLength = (uint)arcs.Count * 48;
-                    circlesAccessor.byteOffset = offsetCounter;
-                    circlesAccessor.componentType = GltfComponentTypes.GltfComponentTypeFloat;
-                    circlesAccessor.count = (uint)arcs.Count;
-                    circlesAccessor.type = GltfAccessorTypes.GltfAccessorTypeVec12;
+                    SdgtfAccessor arcsAccessor = new SdgtfAccessor();
+                    arcsAccessor.byteLength = (uint)arcs.Count * 48;
+                    arcsAccessor.byteOffset = offsetCounter;
+                    arcsAccessor.componentType = GltfComponentTypes.GltfComponentTypeFloat;
+                    arcsAccessor.count = (uint)arcs.Count;
+                    arcsAccessor.type = GltfAccessorTypes.GltfAccessorTypeVec12;
 
-                    accessors.Add(circlesAccessor);
+                    accessors.Add(arcsAccessor);
 
                     for (int i = 0; i < arcs.Count; i++)
                     {

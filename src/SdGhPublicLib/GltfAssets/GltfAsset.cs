@@ -84,18 +84,18 @@ namespace GltfAssets
       }
       else
       {
-        MemoryStream base64EncodedData = new MemoryStream();
+        MemoryStream bufferData = new MemoryStream();
 
         for(ushort i=0; i<meshData.Count; i++)
         {
           for(ushort j=0; j<meshData[i].Item1.Count; j++)
           {
-            base64EncodedData.Write(meshData[i].Item1[j].data, 0, meshData[i].Item1[j].data.Length);
+            bufferData.Write(meshData[i].Item1[j].data, 0, meshData[i].Item1[j].data.Length);
           }
         }
 
         GltfBuffer buffer = new GltfBuffer((uint)totalBufferLength, GltfBufferTypes.GltfBufferTypeText);
-        buffer.base64Content = Convert.ToBase64String(base64EncodedData.ToArray());
+        buffer.base64Content = Convert.ToBase64String(bufferData.ToArray());
 
         buffers.Add(buffer);
       }
@@ -1245,7 +1245,7 @@ namespace GltfAssets
       Array.Copy(BitConverter.GetBytes((UInt32)1), 0, binaryGltf, 4, 4);
       Array.Copy(BitConverter.GetBytes((UInt32)(byteSize)), 0, binaryGltf, 8, 4);
 
-      Array.Copy(BitConverter.GetBytes((UInt32)(totalJsonByteLength)), 0, binaryGltf, 12, 4);
+      Array.Copy(BitConverter.GetBytes(totalJsonByteLength), 0, binaryGltf, 12, 4);
       Array.Copy(BitConverter.GetBytes((UInt32)0), 0, binaryGltf, 16, 4);
 
       Array.Copy(Encoding.UTF8.GetBytes(jsonString), 0, binaryGltf, 20, jsonByteLength);

@@ -105,12 +105,12 @@ namespace RalnoRio
         /// <returns></returns>
         public static LogMessage Info(string _message, string _creator, LogMessage _parent = null, Exception _exception = null)
         {
-            LogMessage Child = new LogMessage(LogMessageLevel.Info, _message, _creator, _parent, _exception);
+            LogMessage child = new LogMessage(LogMessageLevel.Info, _message, _creator, _parent, _exception);
             if (_parent != null)
             {
-                _parent.nextLevelLogMessages.Add(Child);
+                _parent.nextLevelLogMessages.Add(child);
             }
-            return Child;
+            return child;
         }
 
         /// <summary>
@@ -300,10 +300,10 @@ namespace RalnoRio
         /// <returns></returns>
         public int Depth()
         {
-            int Depth = 0;
+            int depth = 0;
             LogMessage lm = this;
-            while (lm.parent != null) { lm = lm.parent; Depth++; }
-            return Depth;
+            while (lm.parent != null) { lm = lm.parent; depth++; }
+            return depth;
         }
 
         /// <summary>

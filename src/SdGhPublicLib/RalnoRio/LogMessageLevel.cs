@@ -1,6 +1,3 @@
-#region Usings
-#endregion
-
 namespace RalnoRio
 {
     /// <summary>

@@ -591,7 +591,7 @@ namespace RalnoRio
             else
                 mBoundingBox.Union(mesh.GetBoundingBox(Transform.Identity));
 
-            if (mesh.Vertices.Count > 65535)
+            if (mesh.Vertices.Count > ushort.MaxValue)
             {
                 var meshes = mesh.SplitDisjointPieces();
                 if (meshes.Length == 0)
@@ -599,7 +599,7 @@ namespace RalnoRio
 
                 foreach (var m in meshes)
                 {
-                    if (m.Vertices.Count <= 65535)
+                    if (m.Vertices.Count <= ushort.MaxValue)
                     {
                         if (m.Vertices.Count > 0)
                             AddGeometry(mMeshesPerName, m, name, material);
@@ -608,7 +608,7 @@ namespace RalnoRio
                     {
                         var target = 60000;
                         int retries = 0;
-                        while (m.Vertices.Count > 65535 && retries++ < 10)
+                        while (m.Vertices.Count > ushort.MaxValue && retries++ < 10)
                         {
                             bool preserveTopology = true;
                             int accuracy = 1;
@@ -620,7 +620,7 @@ namespace RalnoRio
                             }
                             target -= 2500;
                         }
-                        if (m.Vertices.Count > 65535)
+                        if (m.Vertices.Count > ushort.MaxValue)
                         {
                             LogMessage.Warning("Could not reduce mesh to less than 65536 vertices.", _logHeader, _logObj);
                             return false;
@@ -679,8 +679,8 @@ namespace RalnoRio
             }
             else if (typeof(Grasshopper.Kernel.Types.GH_Rectangle).IsAssignableFrom(geometricGoo.GetType()))
             {
-                Grasshopper.Kernel.Types.GH_Rectangle ghRectangel = (Grasshopper.Kernel.Types.GH_Rectangle)geometricGoo;
-                return AddGeometry(mPolylinesPerName, ghRectangel.Value.ToPolyline(), name, material);
+                Grasshopper.Kernel.Types.GH_Rectangle ghRectangle = (Grasshopper.Kernel.Types.GH_Rectangle)geometricGoo;
+                return AddGeometry(mPolylinesPerName, ghRectangle.Value.ToPolyline(), name, material);
             }
             else if (typeof(Grasshopper.Kernel.Types.GH_Curve).IsAssignableFrom(geometricGoo.GetType()))
             {
